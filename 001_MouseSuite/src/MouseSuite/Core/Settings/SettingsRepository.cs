@@ -1,5 +1,6 @@
 using Dapper;
 using Microsoft.Data.Sqlite;
+using MouseSuite.Core.Menu;
 using Serilog;
 
 namespace MouseSuite.Core.Settings;
@@ -13,6 +14,7 @@ namespace MouseSuite.Core.Settings;
 public sealed class SettingsRepository : ISettingsRepository, IDisposable
 {
     private const string ProfileNamePrefix = "profile_name_";
+    private const string SectorsSeededKey = "default_sectors_seeded";
     private readonly ILogger _logger;
     private readonly string _dbPath;
     /// <summary>
@@ -73,6 +75,7 @@ public sealed class SettingsRepository : ISettingsRepository, IDisposable
                         new { key = "default_profile_id", value = "1" },
                     },
                     tx);
+                SeedDefaultSectors(connection, tx);
                 tx.Commit();
             }, cancellationToken);
 
@@ -248,6 +251,33 @@ public sealed class SettingsRepository : ISettingsRepository, IDisposable
     private void RaiseSettingsChanged(string key, string value)
     {
         SettingsChanged?.Invoke(this, new SettingsChangedEventArgs { Key = key, Value = value });
+    }
+
+    /// <summary>
+    /// Gives profile 1 the default action of each petal, once: the flag keeps sectors the user
+    /// cleared from being filled again.
+    /// </summary>
+    private static void SeedDefaultSectors(SqliteConnection connection, SqliteTransaction tx)
+    {
+        if (connection.ExecuteScalar<long>("SELECT COUNT(*) FROM settings WHERE key = @key", new { key = SectorsSeededKey }, tx) > 0)
+        {
+            return;
+        }
+
+        for (var sectorIndex = 0; sectorIndex < RadialMenuEngine.SectorCount; sectorIndex++)
+        {
+            var (actionType, actionParams) = RadialMenuVisualConfiguration.GetDefaultAction(sectorIndex);
+            var actionId = connection.ExecuteScalar<long>(
+                "INSERT INTO actions (action_type, action_label, action_params, icon_path) VALUES (@actionType, @actionLabel, @actionParams, NULL); SELECT last_insert_rowid();",
+                new { actionType, actionLabel = RadialMenuVisualConfiguration.GetLocalizedDefaultLabel(sectorIndex), actionParams },
+                tx);
+            connection.Execute(
+                "INSERT OR IGNORE INTO sectors (profile_id, sector_index, action_id, is_user_customized) VALUES (@profileId, @sectorIndex, @actionId, @isUserCustomized)",
+                new { profileId = 1, sectorIndex, actionId, isUserCustomized = 0 },
+                tx);
+        }
+
+        connection.Execute("INSERT INTO settings (key, value) VALUES (@key, @value)", new { key = SectorsSeededKey, value = "true" }, tx);
     }
 
     private Dictionary<string, string> LoadAll()
