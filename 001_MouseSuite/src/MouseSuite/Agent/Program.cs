@@ -17,7 +17,7 @@ using Windows.Win32.Foundation;
 using Windows.Win32.UI.WindowsAndMessaging;
 using System.Drawing;
 using Microsoft.UI.Windowing;
-using Microsoft.UI.Win32Interop;
+using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using WinRT;
@@ -745,7 +745,7 @@ internal static class Program
         {
             // Start blocks until the app exits, so the provider is disposed only after preview
             // shutdown.
-            Application.Start(_ =>
+            Application.Start(callbackParams =>
             {
                 var dispatcherQueue = DispatcherQueue.GetForCurrentThread();
                 SynchronizationContext.SetSynchronizationContext(new DispatcherQueueSynchronizationContext(dispatcherQueue));

@@ -172,16 +172,16 @@ internal sealed class TriggerSettingsCoordinator
     /// <param name="cancellationToken">The cancellation token for persistence work.</param>
     private async Task ApplyTriggerButtonAsync(string? triggerButtonValue, CancellationToken cancellationToken)
     {
-        // The parsed value is only logged; the applied button is always RightButton whatever is
-        // stored.
+        // The parsed value is only logged; the applied button is always AiKey whatever is stored,
+        // as the input core is built for it.
         var parsed = TriggerSettingRules.ParseTriggerButton(triggerButtonValue);
-        var normalized = TriggerButton.RightButton;
+        var normalized = TriggerButton.AiKey;
         var normalizedValue = TriggerSettingRules.FormatTriggerButton(normalized);
         CurrentTriggerButton = normalized;
         _inputCore.UpdateTriggerButton(normalized);
         _logger.Information("SettingsApplied: trigger_button={TriggerButtonSettingValue}", normalizedValue);
 
-        // A null stored value never matches, so it is saved as the formatted right-button value.
+        // A null stored value never matches, so it is saved as the formatted AiKey value.
         if (string.Equals(triggerButtonValue, normalizedValue, StringComparison.Ordinal))
         {
             _logger.Information("SettingsApplied: TriggerButton={TriggerButton}", normalized);

@@ -1,0 +1,18 @@
+// Stands in for CsWin32's generated code (Microsoft.Windows.CsWin32 is not served here):
+// the Win32 type as CsWin32 would emit it, with only the members this project uses.
+using System;
+using System.CodeDom.Compiler;
+
+namespace Windows.Win32.Foundation;
+
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
+internal partial struct RECT
+{
+    internal int left;
+
+    internal int top;
+
+    internal int right;
+
+    internal int bottom;
+}

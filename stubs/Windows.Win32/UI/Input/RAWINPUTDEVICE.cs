@@ -1,0 +1,19 @@
+// Stands in for CsWin32's generated code (Microsoft.Windows.CsWin32 is not served here):
+// the Win32 type as CsWin32 would emit it, with only the members this project uses.
+using System;
+using System.CodeDom.Compiler;
+using Windows.Win32.Foundation;
+
+namespace Windows.Win32.UI.Input;
+
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
+internal partial struct RAWINPUTDEVICE
+{
+    internal ushort usUsagePage;
+
+    internal ushort usUsage;
+
+    internal RAWINPUTDEVICE_FLAGS dwFlags;
+
+    internal HWND hwndTarget;
+}

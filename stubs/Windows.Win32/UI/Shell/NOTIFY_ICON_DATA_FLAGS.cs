@@ -1,0 +1,16 @@
+// Stands in for CsWin32's generated code (Microsoft.Windows.CsWin32 is not served here):
+// the Win32 type as CsWin32 would emit it, with only the members this project uses.
+using System;
+using System.CodeDom.Compiler;
+
+namespace Windows.Win32.UI.Shell;
+
+[Flags]
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
+internal enum NOTIFY_ICON_DATA_FLAGS : uint
+{
+    NIF_MESSAGE = 0x00000001U,
+    NIF_ICON = 0x00000002U,
+    NIF_TIP = 0x00000004U,
+    NIF_INFO = 0x00000010U,
+}

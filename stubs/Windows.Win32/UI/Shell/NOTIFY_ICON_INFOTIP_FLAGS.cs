@@ -1,0 +1,15 @@
+// Stands in for CsWin32's generated code (Microsoft.Windows.CsWin32 is not served here):
+// the Win32 type as CsWin32 would emit it, with only the members this project uses.
+using System;
+using System.CodeDom.Compiler;
+
+namespace Windows.Win32.UI.Shell;
+
+[Flags]
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
+internal enum NOTIFY_ICON_INFOTIP_FLAGS : uint
+{
+    NIIF_NONE = 0x00000000U,
+    NIIF_INFO = 0x00000001U,
+    NIIF_WARNING = 0x00000002U,
+}

@@ -1,0 +1,16 @@
+// Stands in for CsWin32's generated code (Microsoft.Windows.CsWin32 is not served here):
+// the Win32 type as CsWin32 would emit it, with only the members this project uses.
+using System;
+using System.CodeDom.Compiler;
+
+namespace Windows.Win32.UI.WindowsAndMessaging;
+
+[Flags]
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
+internal enum MESSAGEBOX_STYLE : uint
+{
+    MB_OK = 0x00000000U,
+    MB_ICONHAND = 0x00000010U,
+    MB_ICONASTERISK = 0x00000040U,
+    MB_SETFOREGROUND = 0x00010000U,
+}

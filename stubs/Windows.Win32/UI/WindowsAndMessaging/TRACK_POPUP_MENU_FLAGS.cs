@@ -1,0 +1,15 @@
+// Stands in for CsWin32's generated code (Microsoft.Windows.CsWin32 is not served here):
+// the Win32 type as CsWin32 would emit it, with only the members this project uses.
+using System;
+using System.CodeDom.Compiler;
+
+namespace Windows.Win32.UI.WindowsAndMessaging;
+
+[Flags]
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
+internal enum TRACK_POPUP_MENU_FLAGS : uint
+{
+    TPM_RIGHTBUTTON = 0x00000002U,
+    TPM_NONOTIFY = 0x00000080U,
+    TPM_RETURNCMD = 0x00000100U,
+}
