@@ -22,7 +22,7 @@ namespace MouseSuite.App
         private static bool _bootstrapInitialized;
         private readonly ILogger _logger;
         private Mutex? _mutex;
-        private SettingsWindow? _window;
+        private MainWindow? _window;
         private Window? _errorWindow;
         private DispatcherTimer? _bringToFrontTimer;
 
@@ -70,7 +70,7 @@ namespace MouseSuite.App
 
                 _logger.Information("Creating SettingsWindow");
                 // ??= keeps one window if OnLaunched runs again; BringToFront then reuses it.
-                _window ??= new SettingsWindow();
+                _window ??= new MainWindow();
                 _window.BringToFront();
                 _logger.Information("SettingsWindow activated");
                 // Started only on the primary instance, after the window exists, so a consumed

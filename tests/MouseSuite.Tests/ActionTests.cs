@@ -1,4 +1,6 @@
+using MouseSuite.App.Services;
 using MouseSuite.Core.Actions;
+using MouseSuite.Core.Settings;
 
 namespace MouseSuite.Tests;
 
@@ -118,5 +120,71 @@ public sealed class ActionTests
         }
 
         Assert.Equal("started", File.ReadAllText(marker).Trim());
+    }
+
+    private sealed class RecordingExecutors : IShortcutActionExecutor, IUrlActionExecutor, IAppLaunchActionExecutor, IMediaActionExecutor, IMacroActionExecutor
+    {
+        public List<object> Calls { get; } = [];
+
+        public bool Fail { get; set; }
+
+        public Task ExecuteAsync(ShortcutActionParams parameters, CancellationToken cancellationToken = default) => Record(parameters);
+        public Task ExecuteAsync(UrlActionParams parameters, CancellationToken cancellationToken = default) => Record(parameters);
+        public Task ExecuteAsync(AppLaunchActionParams parameters, CancellationToken cancellationToken = default) => Record(parameters);
+        public Task ExecuteAsync(MediaActionParams parameters, CancellationToken cancellationToken = default) => Record(parameters);
+        public Task ExecuteAsync(MacroActionParams parameters, CancellationToken cancellationToken = default) => Record(parameters);
+
+        private Task Record(object parameters)
+        {
+            Calls.Add(parameters);
+            return Fail ? Task.FromException(new InvalidOperationException("executor failed")) : Task.CompletedTask;
+        }
+    }
+
+    [Fact]
+    public async Task DispatcherRunsEachSavedSectorThroughItsExecutorAndSeesEdits()
+    {
+        using var db = new TestDatabase();
+        using var settings = new SettingsRepository(TestDatabase.Logger, db.Path);
+        await settings.InitializeAsync();
+        var store = new SectorActionStore(TestDatabase.Logger, db.Path);
+        var macro = new MacroActionParams([new MacroStepDto("SHORTCUT", "Ctrl+C"), new MacroStepDto("DELAY", "10")]);
+        object[] payloads = [new ShortcutActionParams("Ctrl+S"), new UrlActionParams("https://example.com"), new AppLaunchActionParams("/bin/true", ""), new MediaActionParams("MUTE"), macro];
+        string[] types = ["SHORTCUT", "URL", "APP_LAUNCH", "MEDIA", "MACRO"];
+        for (var i = 0; i < payloads.Length; i++)
+        {
+            await store.SaveAsync(2, i, types[i], types[i], ActionPayloadNormalizer.SerializeCanonical(payloads[i]));
+        }
+
+        await store.SaveAsync(2, 5, "URL", "Cleared", """{"url":"https://example.com"}""");
+        await store.ClearAsync(2, 5);
+        await store.SaveAsync(2, 6, "BEEP", "Unknown", "{}");
+        var executors = new RecordingExecutors();
+        using var monitor = new DatabaseConfigurationChangeMonitor(TestDatabase.Logger, db.Path);
+        var dispatcher = new ActionDispatcher(db.Path, TestDatabase.Logger, executors, executors, executors, executors, executors, monitor);
+
+        for (var i = 0; i < 8; i++)
+        {
+            await dispatcher.ExecuteByIndexAsync(i, 2);
+        }
+
+        Assert.Equal(5, executors.Calls.Count);
+        for (var i = 0; i < payloads.Length; i++)
+        {
+            Assert.Equivalent(payloads[i], executors.Calls[i], strict: true);
+        }
+
+        // An edit saved elsewhere is run on a later release, once the monitor has seen it.
+        await store.SaveAsync(2, 0, "MEDIA", "Edited", """{"command":"PLAY_PAUSE"}""");
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (executors.Calls[^1] is not MediaActionParams { Command: "PLAY_PAUSE" } && DateTime.UtcNow < deadline)
+        {
+            await Task.Delay(100);
+            await dispatcher.ExecuteByIndexAsync(0, 2);
+        }
+
+        Assert.Equal(new MediaActionParams("PLAY_PAUSE"), executors.Calls[^1]);
+        executors.Fail = true;
+        await dispatcher.ExecuteByIndexAsync(0, 2);
     }
 }

@@ -85,9 +85,11 @@ public sealed partial class ProfilesViewModel : ObservableObject
     private async Task AddProfileAsync()
     {
         // The first profile added becomes the default, and its name counts from the current list
-        // size: with 2 profiles the new name is formatted with 3.
+        // size: with 2 profiles the new name is formatted with 3. Its id is the next free one,
+        // one past the highest listed.
         var newProfile = new ProfileSummary
         {
+            ProfileId = Profiles.Count == 0 ? 1 : Profiles.Max(profile => profile.ProfileId) + 1,
             ProfileName = LocalizationService.Format(
                 "ProfilesPage.Status.NewProfileNameFormat",
                 Profiles.Count + 1),
@@ -126,6 +128,7 @@ public sealed partial class ProfilesViewModel : ObservableObject
 
         try
         {
+            await _settings.DeleteProfileAsync(SelectedProfile.ProfileId);
             await LoadProfilesAsync();
             StatusMessage = LocalizationService.Get("ProfilesPage.Status.ProfileDeleted");
         }
@@ -137,6 +140,9 @@ public sealed partial class ProfilesViewModel : ObservableObject
                 ex.Message);
         }
     }
+
+    /// <summary>Reads the selected profile's sectors again, as after an edit.</summary>
+    public Task ReloadSectorsAsync() => SelectedProfile is null ? Task.CompletedTask : LoadSectorsAsync(SelectedProfile.ProfileId);
 
     private async Task LoadSectorsAsync(int profileId)
     {
