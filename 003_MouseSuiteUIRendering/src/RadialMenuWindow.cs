@@ -43,6 +43,8 @@ public sealed class RadialMenuWindow : Window
     private readonly RadialMenuEngine _engine;
     private readonly ISettingsRepository _settings;
     private readonly ILogger _logger;
+    /// <summary>The UI thread's queue, taken at construction so other threads need not ask the window for it.</summary>
+    private readonly Microsoft.UI.Dispatching.DispatcherQueue _uiQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
     private readonly Canvas _root = new();
     private readonly Border _tooltip;
     private readonly TextBlock _tooltipText = new() { FontSize = 11, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
@@ -198,7 +200,7 @@ public sealed class RadialMenuWindow : Window
     public void CancelActiveRenderSession(string reason, bool logIfIdle)
     {
         var session = Interlocked.Increment(ref _renderSessionId);
-        DispatcherQueue.TryEnqueue(() =>
+        _uiQueue.TryEnqueue(() =>
         {
             var wasActive = _showStoryboard is not null;
             _showStoryboard?.Stop();

@@ -9,5 +9,4 @@ namespace Windows.Win32.UI.Input;
 [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
 internal enum RAWINPUTDEVICE_FLAGS : uint
 {
-    RIDEV_INPUTSINK = 0x00000100U,
 }

@@ -8,6 +8,4 @@ namespace Windows.Win32.UI.Input;
 [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
 internal enum RAW_INPUT_DATA_COMMAND_FLAGS : uint
 {
-    RID_HEADER = 0x10000005U,
-    RID_INPUT = 0x10000003U,
 }

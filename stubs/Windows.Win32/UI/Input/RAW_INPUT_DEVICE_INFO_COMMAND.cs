@@ -8,6 +8,4 @@ namespace Windows.Win32.UI.Input;
 [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
 internal enum RAW_INPUT_DEVICE_INFO_COMMAND : uint
 {
-    RIDI_DEVICENAME = 0x20000007U,
-    RIDI_DEVICEINFO = 0x2000000BU,
 }

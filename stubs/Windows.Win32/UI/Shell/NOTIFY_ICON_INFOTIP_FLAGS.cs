@@ -9,7 +9,5 @@ namespace Windows.Win32.UI.Shell;
 [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
 internal enum NOTIFY_ICON_INFOTIP_FLAGS : uint
 {
-    NIIF_NONE = 0x00000000U,
     NIIF_INFO = 0x00000001U,
-    NIIF_WARNING = 0x00000002U,
 }

@@ -9,5 +9,4 @@ namespace Windows.Win32.UI.Shell;
 [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
 internal enum NOTIFY_ICON_STATE : uint
 {
-    NIS_HIDDEN = 0x00000001U,
 }

@@ -8,5 +8,4 @@ namespace Windows.Win32.UI.WindowsAndMessaging;
 [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
 internal enum MESSAGEBOX_RESULT : int
 {
-    IDOK = 1,
 }

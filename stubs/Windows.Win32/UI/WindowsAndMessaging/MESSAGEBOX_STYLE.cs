@@ -9,7 +9,6 @@ namespace Windows.Win32.UI.WindowsAndMessaging;
 [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
 internal enum MESSAGEBOX_STYLE : uint
 {
-    MB_OK = 0x00000000U,
     MB_ICONHAND = 0x00000010U,
     MB_ICONASTERISK = 0x00000040U,
     MB_SETFOREGROUND = 0x00010000U,

@@ -8,6 +8,4 @@ namespace Windows.Win32.UI.WindowsAndMessaging;
 [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
 internal enum SYSTEM_METRICS_INDEX : int
 {
-    SM_CXSMICON = 49,
-    SM_CYSMICON = 50,
 }

@@ -9,5 +9,4 @@ namespace Windows.Win32.UI.WindowsAndMessaging;
 [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
 internal enum WINDOW_EX_STYLE : uint
 {
-    WS_EX_TOOLWINDOW = 0x00000080U,
 }

@@ -9,6 +9,4 @@ namespace Windows.Win32.UI.WindowsAndMessaging;
 [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.269+368685089b.RR")]
 internal enum WNDCLASS_STYLES : uint
 {
-    CS_HREDRAW = 0x00000002U,
-    CS_VREDRAW = 0x00000001U,
 }
