@@ -30,6 +30,34 @@ public sealed class SettingsTests
     }
 
     [Fact]
+    public void InitializeCompletesWhileItsCallerBlocksTheThreadThatRunsPostedWork()
+    {
+        using var db = new TestDatabase();
+        using var repository = new SettingsRepository(TestDatabase.Logger, db.Path);
+        Exception? failure = null;
+        // As the overlay preview does: the UI thread blocks on the task under its own context.
+        var caller = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedThreadContext());
+            try
+            {
+                repository.InitializeAsync().GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                failure = ex;
+            }
+        })
+        { IsBackground = true };
+
+        caller.Start();
+
+        Assert.True(caller.Join(TimeSpan.FromSeconds(10)), "InitializeAsync waited for the blocked thread.");
+        Assert.Null(failure);
+        Assert.Equal("1", repository.GetSetting("default_profile_id", "0"));
+    }
+
+    [Fact]
     public async Task ProfilesAreListedByIdWithTheDefaultMarked()
     {
         using var db = new TestDatabase();
@@ -68,5 +96,13 @@ public sealed class SettingsTests
         Assert.Equal(TriggerButton.AiKey, parsed);
         Assert.Equal(TriggerButton.Button5, TriggerSettingRules.ParseTriggerButton(TriggerSettingRules.FormatTriggerButton(TriggerButton.Button5)));
         Assert.Equal(TriggerButton.RightButton, TriggerSettingRules.ParseTriggerButton(null));
+    }
+
+    /// <summary>Posted work would run on the thread that owns it, which is blocked, so none runs.</summary>
+    private sealed class BlockedThreadContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+        }
     }
 }

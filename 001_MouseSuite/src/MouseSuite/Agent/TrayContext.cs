@@ -42,7 +42,6 @@ internal sealed unsafe class TrayContext
     private readonly WNDPROC _windowProc;
     private HWND _window;
     private HICON _icon;
-    private uint _taskbarCreatedMessage;
 
     public TrayContext(
         AgentLifecycle lifecycle,
@@ -75,8 +74,6 @@ internal sealed unsafe class TrayContext
         }
 
         CreateWindow();
-        // Explorer broadcasts this message when it starts again; the icon must then be added anew.
-        _taskbarCreatedMessage = PInvoke.RegisterWindowMessage("TaskbarCreated");
         _icon = PInvoke.LoadIcon(HINSTANCE.Null, (PCWSTR)(char*)IdiApplication);
         AddIcon();
         ShowOnboardingOnFirstRun();
@@ -167,13 +164,6 @@ internal sealed unsafe class TrayContext
                 return new LRESULT(0);
             }
 
-            if (message == _taskbarCreatedMessage && _taskbarCreatedMessage != 0)
-            {
-                _logger.Information("Explorer restarted; adding the tray icon again.");
-                AddIcon();
-                return new LRESULT(0);
-            }
-
             if (message == WmDestroy)
             {
                 PInvoke.PostQuitMessage(0);
@@ -235,12 +225,12 @@ internal sealed unsafe class TrayContext
     }
 
     /// <summary>
-    /// Starts the Settings Center beside the agent, once a Smart Ring is present and policy allows
-    /// it; each way it can fail shows its message.
+    /// Starts the Settings Center beside the agent, once a Smart Ring is present (the Settings
+    /// Center enforces its own policy at start); each way it can fail shows its message.
     /// </summary>
     private void OpenSettingsCenter()
     {
-        if (!IsSmartRingPresent() || !SettingsCenterAvailability.IsEnabled(_settings))
+        if (!IsSmartRingPresent())
         {
             ShowBalloon(_strings.SettingsUnavailableTitle, _strings.SettingsUnavailableMessage);
             return;

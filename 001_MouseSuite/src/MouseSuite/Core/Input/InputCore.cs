@@ -76,14 +76,6 @@ public sealed class InputCore : IInputCore, IDisposable
     {
         lock (_sync)
         {
-            // A press of the old trigger that is still held ends without a gesture.
-            if (_triggerButton != triggerButton)
-            {
-                _triggerDown = false;
-                _gestureFired = false;
-                _holdElapsedTimer.Change(Timeout.Infinite, Timeout.Infinite);
-            }
-
             _triggerButton = triggerButton;
         }
 

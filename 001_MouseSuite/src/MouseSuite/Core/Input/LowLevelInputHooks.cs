@@ -26,16 +26,13 @@ internal sealed class LowLevelInputHooks
     private const int WmMouseMove = 0x0200;
     private const int WmLButtonDown = 0x0201;
     private const int WmLButtonUp = 0x0202;
-    private const int WmRButtonDown = 0x0204;
-    private const int WmRButtonUp = 0x0205;
-    private const int WmMButtonDown = 0x0207;
-    private const int WmMButtonUp = 0x0208;
-    private const int WmXButtonDown = 0x020B;
-    private const int WmXButtonUp = 0x020C;
     private const uint VkF23 = 0x86;
     private const int VkShift = 0x10;
     private const int VkLWin = 0x5B;
     private const int VkRWin = 0x5C;
+    private const int VkLShift = 0xA0;
+    private const int VkRShift = 0xA1;
+    private static readonly int[] TriggerModifierKeys = [VkLShift, VkRShift, VkLWin, VkRWin];
 
     /// <summary>
     /// An unassigned key typed when the AI key is kept, so that releasing the Win key Windows sent
@@ -52,6 +49,7 @@ internal sealed class LowLevelInputHooks
     private nint _keyboardHook;
     private nint _mouseHook;
     private bool _aiKeyDown;
+    private bool _aiKeyReleasePending;
 
     public LowLevelInputHooks(InputCore core, ILogger logger)
     {
@@ -140,7 +138,9 @@ internal sealed class LowLevelInputHooks
             var info = Marshal.PtrToStructure<KBDLLHOOKSTRUCT>(lParam);
             var message = (int)wParam;
             bool isDown = message is WmKeyDown or WmSysKeyDown;
-            if (info.vkCode == VkF23 && (isDown || message is WmKeyUp or WmSysKeyUp))
+            bool isUp = message is WmKeyUp or WmSysKeyUp;
+            var keep = false;
+            if (info.vkCode == VkF23 && (isDown || isUp))
             {
                 if (isDown && !_aiKeyDown && IsKeyDown(VkShift) && (IsKeyDown(VkLWin) || IsKeyDown(VkRWin)))
                 {
@@ -152,15 +152,25 @@ internal sealed class LowLevelInputHooks
 
                 if (_aiKeyDown)
                 {
-                    // Repeats while held are kept too; the release ends the press.
-                    if (!isDown)
-                    {
-                        _aiKeyDown = false;
-                        _core.OnTriggerUp(GetCursorPosition());
-                    }
-
-                    return 1;
+                    // Repeats while held are kept too; the release is kept, and the press ends
+                    // below once Shift and Win are up as well.
+                    _aiKeyDown = isDown;
+                    _aiKeyReleasePending = isUp;
+                    keep = true;
                 }
+            }
+
+            // The press ends once F23, Shift and Win are all up, so that the keys of the action it
+            // runs are not combined with them. The key this message releases still reads as down.
+            if (_aiKeyReleasePending && isUp && !TriggerModifierKeys.Any(key => key != info.vkCode && IsKeyDown(key)))
+            {
+                _aiKeyReleasePending = false;
+                _core.OnTriggerUp(GetCursorPosition());
+            }
+
+            if (keep)
+            {
+                return 1;
             }
         }
 
@@ -193,40 +203,10 @@ internal sealed class LowLevelInputHooks
                     }
 
                     break;
-                default:
-                    if (TryMapMouseButton(message, info.mouseData, out var button, out var isDown) && button == _core.CurrentTriggerButton)
-                    {
-                        if (isDown)
-                        {
-                            _core.OnTriggerDown(Stopwatch.GetTimestamp(), position);
-                        }
-                        else
-                        {
-                            _core.OnTriggerUp(position);
-                        }
-                    }
-
-                    break;
             }
         }
 
         return CallNextHookEx(0, nCode, wParam, lParam);
-    }
-
-    private static bool TryMapMouseButton(int message, uint mouseData, out TriggerButton button, out bool isDown)
-    {
-        isDown = message is WmRButtonDown or WmMButtonDown or WmXButtonDown;
-        // The high word of mouseData names the X button: 1 is Button4, 2 is Button5.
-        var xButton = mouseData >> 16;
-        (bool mapped, button) = message switch
-        {
-            WmRButtonDown or WmRButtonUp => (true, TriggerButton.RightButton),
-            WmMButtonDown or WmMButtonUp => (true, TriggerButton.Middle),
-            WmXButtonDown or WmXButtonUp when xButton == 1 => (true, TriggerButton.Button4),
-            WmXButtonDown or WmXButtonUp when xButton == 2 => (true, TriggerButton.Button5),
-            _ => (false, default(TriggerButton))
-        };
-        return mapped;
     }
 
     private static bool IsKeyDown(int virtualKey) => (GetAsyncKeyState(virtualKey) & 0x8000) != 0;

@@ -15,10 +15,11 @@ public static partial class UsbAiKeyProbeInspector
 {
     /// <summary>
     /// The A-001's USB vendor and product id, four hex digits each. The first commit does not hold
-    /// them: they must be set to the device's ids.
+    /// them, so they come from <c>MOUSESUITE_A001_VID</c> and <c>MOUSESUITE_A001_PID</c>, and are
+    /// <c>0000</c> when those are unset.
     /// </summary>
-    public const string A001Vid = "0000";
-    public const string A001Pid = "0000";
+    public static string A001Vid { get; } = ReadDeviceId("MOUSESUITE_A001_VID");
+    public static string A001Pid { get; } = ReadDeviceId("MOUSESUITE_A001_PID");
 
     private const uint DigcfPresent = 0x02;
     private const uint DigcfAllClasses = 0x04;
@@ -46,6 +47,12 @@ public static partial class UsbAiKeyProbeInspector
         "COL05" => UsbAiKeyProbeRole.Col05Feature,
         _ => UsbAiKeyProbeRole.None
     };
+
+    private static string ReadDeviceId(string variableName)
+    {
+        var value = Environment.GetEnvironmentVariable(variableName)?.Trim();
+        return value is { Length: 4 } && value.All(Uri.IsHexDigit) ? value.ToUpperInvariant() : "0000";
+    }
 
     private static string? ParseToken(Regex pattern, string? text)
     {

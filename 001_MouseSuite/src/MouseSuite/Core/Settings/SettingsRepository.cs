@@ -39,7 +39,9 @@ public sealed class SettingsRepository : ISettingsRepository, IDisposable
     /// <inheritdoc />
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
-        await _writeLock.WaitAsync(cancellationToken);
+        // No await here resumes on the caller's context: the overlay preview blocks its UI thread
+        // on this task.
+        await _writeLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             await Task.Run(() =>
@@ -77,12 +79,12 @@ public sealed class SettingsRepository : ISettingsRepository, IDisposable
                     tx);
                 SeedDefaultSectors(connection, tx);
                 tx.Commit();
-            }, cancellationToken);
+            }, cancellationToken).ConfigureAwait(false);
 
             // The monitor takes its baseline before the cache is loaded, so nothing committed
             // between the two is missed.
             _changeMonitor ??= CreateChangeMonitor();
-            var loaded = await Task.Run(LoadAll, cancellationToken);
+            var loaded = await Task.Run(LoadAll, cancellationToken).ConfigureAwait(false);
             lock (_cacheSync)
             {
                 _cache = loaded;
