@@ -62,6 +62,7 @@ public sealed class RadialMenuWindow : Window
     private int _previewPixelWidth;
     private int _previewPixelHeight;
     private int _previewHoverIndex = -1;
+    private bool _contentLoaded;
 
     public RadialMenuWindow(
         RadialMenuEngine engine,
@@ -89,7 +90,7 @@ public sealed class RadialMenuWindow : Window
     }
 
     /// <summary>Gets whether the window's content is loaded and can be drawn and captured.</summary>
-    internal bool IsPreviewRenderReady => _root.XamlRoot is not null;
+    internal bool IsPreviewRenderReady => _contentLoaded;
 
     /// <summary>Gets whether the state last asked of <see cref="ShowOverlayPreviewAt"/> has been drawn and captured.</summary>
     internal bool HasRenderedCurrentPreviewState { get; private set; }
@@ -116,9 +117,13 @@ public sealed class RadialMenuWindow : Window
         AppWindow.SetPresenter(presenter);
         AppWindow.IsShownInSwitchers = false;
         // Shown once off screen, without activation, so that the content loads; hidden as soon as
-        // it has.
+        // it has, and only then ready, so that this hide never follows a preview's show.
         AppWindow.MoveAndResize(new RectInt32(-32000, -32000, (int)_sizeDip, (int)_sizeDip));
-        _root.Loaded += (_, _) => AppWindow.Hide();
+        _root.Loaded += (_, _) =>
+        {
+            AppWindow.Hide();
+            _contentLoaded = true;
+        };
         AppWindow.Show(false);
         Render();
         ReloadSectorLabels();
@@ -129,6 +134,12 @@ public sealed class RadialMenuWindow : Window
     public void ShowAt(DrawingPoint cursor, long triggerDownTimestamp, long showRequestedTimestamp)
     {
         var session = Interlocked.Increment(ref _renderSessionId);
+        // On a first run the labels were read before the database existed; they are read again.
+        if (_sectorLabels.Count == 0)
+        {
+            ReloadSectorLabels();
+        }
+
         _engine.ResetHover();
         PlaceAt(cursor);
         Render();
@@ -310,6 +321,29 @@ public sealed class RadialMenuWindow : Window
         {
             _logger.Warning("Petal frame warnings. CenterWarning={CenterWarning}, TopPathPivotWarning={TopPathPivotWarning}", _lastFrame.Value.CenterWarning, _lastFrame.Value.TopPathPivotWarning);
         }
+
+        if (_renderSettings.DebugOverlayPanelEnabled)
+        {
+            AddDebugPanel(_lastFrame.Value, origin);
+        }
+    }
+
+    /// <summary>Writes the frame's statistics under the centre, when <c>debugOverlayPanelEnabled</c> is <c>true</c>.</summary>
+    private void AddDebugPanel(PetalRenderFrameStats frame, float origin)
+    {
+        var warnings = string.Join(" ", new[] { frame.CenterWarning, frame.TopPathPivotWarning }.Where(warning => !string.IsNullOrEmpty(warning)));
+        var panel = new TextBlock
+        {
+            Text = $"Frame {frame.FrameId}\nTop {frame.TopFaceDrawCount} Side {frame.SideFaceDrawCount} Shadow {frame.ShadowDrawCount}\nWarnings: {(warnings.Length > 0 ? warnings : "none")}",
+            FontSize = 11,
+            Width = _layout.RingRadiusPx * 2f,
+            TextWrapping = TextWrapping.Wrap,
+            TextAlignment = TextAlignment.Center,
+            Foreground = new SolidColorBrush(Colors.White)
+        };
+        Canvas.SetLeft(panel, origin - (panel.Width / 2));
+        Canvas.SetTop(panel, origin + 12f);
+        _root.Children.Add(panel);
     }
 
     private void AddBadge(int index, float x, float y)
