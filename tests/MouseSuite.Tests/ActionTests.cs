@@ -30,6 +30,8 @@ public sealed class ActionTests
 
         Assert.Equal("""{"key_sequence":"Ctrl+Shift+S"}""", ActionPayloadNormalizer.SerializeCanonical(payloads[0]));
         Assert.Equal("""{"steps":[{"type":"SHORTCUT","value":"Ctrl+C"},{"type":"DELAY","value":"200"}]}""", ActionPayloadNormalizer.SerializeCanonical(payloads[4]));
+        // A media command the Settings Center's form accepts reads as the executor's name.
+        Assert.Equal(new MediaActionParams("PREV_TRACK"), ActionPayloadNormalizer.Normalize("MEDIA", """{"command":" prev "}""").TypedParams);
     }
 
     [Theory]

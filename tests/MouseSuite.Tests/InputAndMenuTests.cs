@@ -173,12 +173,17 @@ public sealed class InputAndMenuTests
         using var repository = new SettingsRepository(TestDatabase.Logger, db.Path);
         await repository.InitializeAsync();
         await repository.SaveSettingAsync("auto_profile_photoshop", "2");
+        await repository.SaveSettingAsync("auto_profile_code", "3");
         var watcher = new AutoProfileWatcher(repository, TestDatabase.Logger);
 
         Assert.Null(await watcher.ApplyForegroundProcessAsync("explorer"));
         Assert.Equal("1", repository.GetSetting("default_profile_id", "?"));
         Assert.Equal(2, await watcher.ApplyForegroundProcessAsync("Photoshop"));
         Assert.Equal("2", repository.GetSetting("default_profile_id", "?"));
+        Assert.Equal(3, await watcher.ApplyForegroundProcessAsync("Code"));
+        // A program without a rule gives back the profile from before the first automatic switch.
+        Assert.Null(await watcher.ApplyForegroundProcessAsync("explorer"));
+        Assert.Equal("1", repository.GetSetting("default_profile_id", "?"));
     }
 
     [Theory]

@@ -50,7 +50,7 @@ public static class ActionPayloadNormalizer
             "SHORTCUT" => new ShortcutActionParams(ReadString(root, "key_sequence")),
             "URL" => new UrlActionParams(ReadString(root, "url")),
             "APP_LAUNCH" => new AppLaunchActionParams(ReadString(root, "exe_path"), ReadString(root, "args")),
-            "MEDIA" => new MediaActionParams(ReadString(root, "command")),
+            "MEDIA" => new MediaActionParams(NormalizeMediaCommand(ReadString(root, "command"))),
             "MACRO" => new MacroActionParams(ReadSteps(root)),
             _ => throw new ActionPayloadNormalizationException($"Unknown action type '{actionType}'.")
         };
@@ -117,6 +117,17 @@ public static class ActionPayloadNormalizer
             _ => throw new ActionPayloadNormalizationException($"Field '{name}' must be a string.")
         };
     }
+
+    /// <summary>
+    /// Reads a media command as the Settings Center's form does: trimmed, in upper case, with
+    /// <c>PREV</c> and <c>NEXT</c> widened to <c>PREV_TRACK</c> and <c>NEXT_TRACK</c>.
+    /// </summary>
+    private static string NormalizeMediaCommand(string command) => command.Trim().ToUpperInvariant() switch
+    {
+        "PREV" => "PREV_TRACK",
+        "NEXT" => "NEXT_TRACK",
+        var normalized => normalized
+    };
 
     private static IReadOnlyList<MacroStepDto> ReadSteps(JsonElement root)
     {

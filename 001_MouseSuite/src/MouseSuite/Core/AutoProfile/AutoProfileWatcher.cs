@@ -8,7 +8,9 @@ namespace MouseSuite.Core.AutoProfile;
 /// <summary>
 /// Once a second, looks at the program in the foreground; where a setting
 /// <c>auto_profile_&lt;process name&gt;</c> (the name in lower case, without <c>.exe</c>) names a
-/// profile id for it, that profile becomes the one the agent runs (<c>default_profile_id</c>).
+/// profile id for it, that profile becomes the one the agent runs (<c>default_profile_id</c>)
+/// while that program is in the foreground; a program without such a setting brings back the
+/// profile that was in force before the first automatic switch.
 /// </summary>
 public sealed class AutoProfileWatcher : IAutoProfileWatcher
 {
@@ -16,6 +18,8 @@ public sealed class AutoProfileWatcher : IAutoProfileWatcher
     private readonly ISettingsRepository _settingsRepository;
     private readonly ILogger _logger;
     private string? _lastProcessName;
+    /// <summary>The <c>default_profile_id</c> in force before the first automatic switch, until it is given back.</summary>
+    private string? _profileIdBeforeAutoSwitch;
 
     public AutoProfileWatcher(ISettingsRepository settingsRepository, ILogger logger)
     {
@@ -33,19 +37,29 @@ public sealed class AutoProfileWatcher : IAutoProfileWatcher
 
     /// <summary>
     /// Applies the rule for the program now in the foreground; returns the profile id it chose, or
-    /// null when no setting names one.
+    /// null when no setting names one (the profile from before the automatic switch is then given
+    /// back).
     /// </summary>
     internal async Task<int?> ApplyForegroundProcessAsync(string processName, CancellationToken cancellationToken = default)
     {
         var key = $"auto_profile_{processName.ToLowerInvariant()}";
         if (!int.TryParse(_settingsRepository.GetSetting(key, string.Empty), out var profileId))
         {
+            if (_profileIdBeforeAutoSwitch is { } previous)
+            {
+                _profileIdBeforeAutoSwitch = null;
+                await _settingsRepository.SaveSettingAsync("default_profile_id", previous, cancellationToken);
+                _logger.Information("Auto-profile returned. ProcessName={ProcessName}, ProfileId={ProfileId}", processName, previous);
+            }
+
             return null;
         }
 
         var value = profileId.ToString();
-        if (_settingsRepository.GetSetting("default_profile_id", "1") != value)
+        var current = _settingsRepository.GetSetting("default_profile_id", "1");
+        if (current != value)
         {
+            _profileIdBeforeAutoSwitch ??= current;
             await _settingsRepository.SaveSettingAsync("default_profile_id", value, cancellationToken);
             _logger.Information("Auto-profile switched. ProcessName={ProcessName}, ProfileId={ProfileId}", processName, profileId);
         }
