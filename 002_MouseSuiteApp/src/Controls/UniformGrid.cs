@@ -16,7 +16,7 @@ namespace MouseSuite.App.Controls
     {
         public static readonly DependencyProperty ColumnsProperty =
             DependencyProperty.Register(nameof(Columns), typeof(int), typeof(UniformGrid),
-                new PropertyMetadata(1, OnLayoutPropertyChanged));
+                new PropertyMetadata(0, OnLayoutPropertyChanged));
 
         public static readonly DependencyProperty RowsProperty =
             DependencyProperty.Register(nameof(Rows), typeof(int), typeof(UniformGrid),
@@ -158,8 +158,8 @@ namespace MouseSuite.App.Controls
             }
 
             // Rows are worked out after the width cap, so a reduced column count adds rows instead
-            // of overflowing.
-            if (rows <= 0)
+            // of overflowing, even where Rows is set.
+            if (rows <= 0 || rows * columns < childCount)
             {
                 rows = (int)Math.Ceiling(childCount / (double)columns);
             }

@@ -149,6 +149,8 @@ public sealed partial class ProfilesViewModel : ObservableObject
         try
         {
             var actions = await _sectorActionStore.LoadForProfileAsync(profileId);
+            // A load that finishes after the selection has moved on leaves the sectors alone.
+            if (SelectedProfile?.ProfileId != profileId) return;
             // ToDictionary throws if two rows share a SectorIndex. The catch below then resets
             // every sector to unassigned.
             var byIndex = actions.ToDictionary(row => row.SectorIndex);
@@ -179,6 +181,7 @@ public sealed partial class ProfilesViewModel : ObservableObject
             StatusMessage = LocalizationService.Format(
                 "ProfilesPage.Status.LoadSectorsFailedFormat",
                 ex.Message);
+            if (SelectedProfile?.ProfileId != profileId) return;
 
             // All sectors are cleared after a failure so that actions from the previously selected
             // profile are not shown under this one.

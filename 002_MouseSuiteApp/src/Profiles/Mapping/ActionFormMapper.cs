@@ -53,7 +53,7 @@ public sealed class ActionFormMapper
                 Label = label?.Trim() ?? string.Empty,
                 MacroSteps = macro.Steps.Select(ToFormModel).ToArray()
             },
-            _ => throw new ActionFormPayloadException($"Unsupported typed payload '{typedParams!.GetType().Name}'.")
+            _ => throw new ActionFormPayloadException($"Unsupported typed payload '{typedParams?.GetType().Name ?? "null"}'.")
         };
     }
 
