@@ -19,7 +19,7 @@ internal sealed class TriggerSettingsCoordinator
     /// <summary>
     /// Gets the currently applied hold threshold in milliseconds.
     /// </summary>
-    public int CurrentHoldThresholdMs { get; private set; } = 150;
+    public int CurrentHoldThresholdMs { get; private set; } = TriggerSettingRules.DefaultHoldThresholdMs;
 
     /// <summary>
     /// Gets the currently applied physical mouse trigger button.
@@ -65,7 +65,7 @@ internal sealed class TriggerSettingsCoordinator
         // Each stored value is normalized and written back if it differs, so these awaits can
         // persist corrections before the handler is attached.
         await ApplyHoldThresholdAsync(
-            _settings.GetSetting("hold_threshold_ms", 150.ToString(CultureInfo.InvariantCulture)),
+            _settings.GetSetting("hold_threshold_ms", TriggerSettingRules.DefaultHoldThresholdMs.ToString(CultureInfo.InvariantCulture)),
             cancellationToken);
         await ApplyTriggerButtonAsync(
             _settings.GetSetting("trigger_button", TriggerSettingRules.FormatTriggerButton(TriggerButton.RightButton)),

@@ -90,7 +90,7 @@ public sealed class RadialMenu : UserControl
         HoveredPetalIndex = hoverIndex;
         PressedPetalIndex = pressedIndex;
 
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < RadialMenuEngine.SectorCount; i++)
         {
             if (_visualRoot.FindName($"Petal{i}Scale") is ScaleTransform scale)
             {
@@ -145,7 +145,7 @@ public sealed class RadialMenu : UserControl
         AttachPetalPressedHandler(6, Petal6_Pressed);
         AttachPetalPressedHandler(7, Petal7_Pressed);
 
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < RadialMenuEngine.SectorCount; i++)
         {
             if (_visualRoot.FindName($"Petal{i}") is UIElement petal)
             {
@@ -270,7 +270,7 @@ public sealed class RadialMenu : UserControl
 
     private void ApplyConfiguredPetalVisuals(FrameworkElement visualRoot, string assetsDirectory)
     {
-        for (int index = 0; index < 8; index++)
+        for (int index = 0; index < RadialMenuEngine.SectorCount; index++)
         {
             if (visualRoot.FindName($"Petal{index}") is not Canvas petalCanvas)
             {

@@ -11,7 +11,7 @@ public sealed partial class PreferencesViewModel : ObservableObject
     private readonly ILogger _logger;
 
     [ObservableProperty]
-    private int _holdThresholdMs = 150;
+    private int _holdThresholdMs = TriggerSettingRules.DefaultHoldThresholdMs;
 
     [ObservableProperty]
     private string _triggerMode = "ReleaseToExecute";
@@ -44,7 +44,7 @@ public sealed partial class PreferencesViewModel : ObservableObject
         // a stored value is read by one rule; the default is passed as text because settings are
         // stored as strings.
         HoldThresholdMs = TriggerSettingRules.ParseHoldThreshold(
-            _settings.GetSetting("hold_threshold_ms", 150.ToString()));
+            _settings.GetSetting("hold_threshold_ms", TriggerSettingRules.DefaultHoldThresholdMs.ToString()));
         TriggerMode = "ReleaseToExecute";
         TriggerButton = TriggerButton.Middle;
         // A missing or non-numeric stored value falls back to 150 ms.

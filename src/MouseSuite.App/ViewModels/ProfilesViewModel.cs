@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MouseSuite.App.Services;
+using MouseSuite.Core.Menu;
 using MouseSuite.Core.Settings;
 using Serilog;
 
@@ -36,7 +37,7 @@ public sealed partial class ProfilesViewModel : ObservableObject
 
         // The eight sectors, with indexes 0 to 7, are created once and kept across profile
         // switches. Loading a profile only overwrites their action properties.
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < RadialMenuEngine.SectorCount; i++)
         {
             Sectors.Add(new SectorViewModel(i, LocalizationService.GetDirectionName(i)));
         }
