@@ -39,12 +39,10 @@ internal static class Program
     private static readonly RectInt32 KeepAliveWindowBounds = new(-32000, -32000, 1, 1);
 
     /// <summary>
-    /// WinUI and COM need the entry thread to be single-threaded apartment.
-    /// </summary>
-    [STAThread]
-    /// <summary>
     /// 作用：执行 Agent 启动、单实例检查以及 WinUI/Tray 线程初始化。
     /// </summary>
+    // WinUI and COM need the entry thread to be single-threaded apartment.
+    [STAThread]
     private static int Main(string[] args)
     {
         // Blocking here keeps Main synchronous, so [STAThread] still applies. Application.Start
@@ -172,7 +170,7 @@ internal static class Program
             // A press must be held for 150 ms before it counts as a trigger hold.
             services.AddSingleton<HoldThresholdTimer>(sp =>
                 new HoldThresholdTimer(
-                    holdThresholdMs: 150,
+                    holdThresholdMs: TriggerSettingRules.DefaultHoldThresholdMs,
                     logger: sp.GetRequiredService<ILogger>()));
             services.AddSingleton<IInputCore>(sp =>
                 new InputCore(
@@ -656,7 +654,7 @@ internal static class Program
             }
 
             // Slot indices 0 to 7 are accepted, which means 8 slots.
-            if (!int.TryParse(args[1], out var hoverIndex) || hoverIndex is < 0 or >= 8)
+            if (!int.TryParse(args[1], out var hoverIndex) || hoverIndex is < 0 or >= RadialMenuEngine.SectorCount)
             {
                 Log.Error(
                     "Invalid hover index for e2e overlay preview. HoverIndex={HoverIndex}. Expected range: 0-{MaxIndex}.",

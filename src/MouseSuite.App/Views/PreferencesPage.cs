@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Media;
 using Microsoft.Extensions.DependencyInjection;
 using MouseSuite.App.Services;
 using MouseSuite.App.ViewModels;
@@ -361,29 +362,29 @@ public sealed partial class PreferencesPage : Page
         switch (severity)
         {
             case InfoBarSeverity.Success:
-                ToastBorder.Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Color.FromArgb(255, 20, 83, 45));
-                ToastBorder.BorderBrush = new Microsoft.UI.Xaml.Media.SolidColorBrush(Color.FromArgb(255, 34, 197, 94));
+                ToastBorder.Background = new SolidColorBrush(Color.FromArgb(255, 20, 83, 45));
+                ToastBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 34, 197, 94));
                 ToastIcon.Glyph = "\uE73E";
-                ToastIcon.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Color.FromArgb(255, 187, 247, 208));
+                ToastIcon.Foreground = new SolidColorBrush(Color.FromArgb(255, 187, 247, 208));
                 break;
             case InfoBarSeverity.Warning:
-                ToastBorder.Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Color.FromArgb(255, 120, 53, 15));
-                ToastBorder.BorderBrush = new Microsoft.UI.Xaml.Media.SolidColorBrush(Color.FromArgb(255, 251, 191, 36));
+                ToastBorder.Background = new SolidColorBrush(Color.FromArgb(255, 120, 53, 15));
+                ToastBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 251, 191, 36));
                 ToastIcon.Glyph = "\uE7BA";
-                ToastIcon.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Color.FromArgb(255, 253, 230, 138));
+                ToastIcon.Foreground = new SolidColorBrush(Color.FromArgb(255, 253, 230, 138));
                 break;
             case InfoBarSeverity.Error:
-                ToastBorder.Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Color.FromArgb(255, 127, 29, 29));
-                ToastBorder.BorderBrush = new Microsoft.UI.Xaml.Media.SolidColorBrush(Color.FromArgb(255, 248, 113, 113));
+                ToastBorder.Background = new SolidColorBrush(Color.FromArgb(255, 127, 29, 29));
+                ToastBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 248, 113, 113));
                 ToastIcon.Glyph = "\uEA39";
-                ToastIcon.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Color.FromArgb(255, 254, 202, 202));
+                ToastIcon.Foreground = new SolidColorBrush(Color.FromArgb(255, 254, 202, 202));
                 break;
             // Any severity not listed, such as Informational, gets the neutral style.
             default:
-                ToastBorder.Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Color.FromArgb(255, 23, 32, 44));
-                ToastBorder.BorderBrush = new Microsoft.UI.Xaml.Media.SolidColorBrush(Color.FromArgb(255, 59, 130, 246));
+                ToastBorder.Background = new SolidColorBrush(Color.FromArgb(255, 23, 32, 44));
+                ToastBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 59, 130, 246));
                 ToastIcon.Glyph = "\uE946";
-                ToastIcon.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Color.FromArgb(255, 191, 219, 254));
+                ToastIcon.Foreground = new SolidColorBrush(Color.FromArgb(255, 191, 219, 254));
                 break;
         }
     }
@@ -394,7 +395,7 @@ public sealed partial class PreferencesPage : Page
 
         // Returns the first existing candidate, so the order in GetAgentExecutableCandidatePaths
         // decides which executable wins when several exist.
-        var found = System.Linq.Enumerable.FirstOrDefault(candidates, System.IO.File.Exists);
+        var found = candidates.FirstOrDefault(File.Exists);
         if (!string.IsNullOrWhiteSpace(found))
         {
             return found;
@@ -402,7 +403,7 @@ public sealed partial class PreferencesPage : Page
 
         // The message lists every probed path, one per line, to show where the agent was looked
         // for.
-        throw new System.IO.FileNotFoundException(
+        throw new FileNotFoundException(
             LocalizationService.Format(
                 "PreferencesPage.Error.AgentNotFound",
                 Environment.NewLine,
@@ -413,11 +414,11 @@ public sealed partial class PreferencesPage : Page
     {
         // The paths are tried in this order: the parent of the app folder, the app folder itself,
         // then a sibling MouseSuite.Agent folder.
-        var candidates = new System.Collections.Generic.List<string>
+        var candidates = new List<string>
         {
-            System.IO.Path.GetFullPath(System.IO.Path.Combine(AppContext.BaseDirectory, "..", "MouseSuite.Agent.exe")),
-            System.IO.Path.GetFullPath(System.IO.Path.Combine(AppContext.BaseDirectory, "MouseSuite.Agent.exe")),
-            System.IO.Path.GetFullPath(System.IO.Path.Combine(AppContext.BaseDirectory, "..", "MouseSuite.Agent", "MouseSuite.Agent.exe"))
+            Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "MouseSuite.Agent.exe")),
+            Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "MouseSuite.Agent.exe")),
+            Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "MouseSuite.Agent", "MouseSuite.Agent.exe"))
         };
 
         var solutionRoot = FindSolutionRoot();
@@ -425,21 +426,21 @@ public sealed partial class PreferencesPage : Page
         {
             // GetFullPath can fold different paths into the same one, and Windows paths ignore
             // case, so duplicates are dropped while the first-seen order is kept.
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(candidates, System.StringComparer.OrdinalIgnoreCase));
+            return candidates.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         }
 
-        var agentProjectRoot = System.IO.Path.Combine(solutionRoot, "MouseSuite.Agent");
+        var agentProjectRoot = Path.Combine(solutionRoot, "MouseSuite.Agent");
         // These build-output paths are probed only when an ancestor folder contains a
         // MouseSuite.Agent directory. They come after the paths beside the app.
         candidates.AddRange(
         [
-            System.IO.Path.GetFullPath(System.IO.Path.Combine(agentProjectRoot, "bin", "x64", "Debug", "net9.0-windows10.0.19041.0", "win-x64", "MouseSuite.Agent.exe")),
-            System.IO.Path.GetFullPath(System.IO.Path.Combine(agentProjectRoot, "bin", "x64", "Release", "net9.0-windows10.0.19041.0", "win-x64", "MouseSuite.Agent.exe")),
-            System.IO.Path.GetFullPath(System.IO.Path.Combine(agentProjectRoot, "bin", "x64", "Debug", "net9.0-windows10.0.19041.0", "MouseSuite.Agent.exe")),
-            System.IO.Path.GetFullPath(System.IO.Path.Combine(agentProjectRoot, "bin", "x64", "Release", "net9.0-windows10.0.19041.0", "MouseSuite.Agent.exe"))
+            Path.GetFullPath(Path.Combine(agentProjectRoot, "bin", "x64", "Debug", "net9.0-windows10.0.19041.0", "win-x64", "MouseSuite.Agent.exe")),
+            Path.GetFullPath(Path.Combine(agentProjectRoot, "bin", "x64", "Release", "net9.0-windows10.0.19041.0", "win-x64", "MouseSuite.Agent.exe")),
+            Path.GetFullPath(Path.Combine(agentProjectRoot, "bin", "x64", "Debug", "net9.0-windows10.0.19041.0", "MouseSuite.Agent.exe")),
+            Path.GetFullPath(Path.Combine(agentProjectRoot, "bin", "x64", "Release", "net9.0-windows10.0.19041.0", "MouseSuite.Agent.exe"))
         ]);
 
-        return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(candidates, System.StringComparer.OrdinalIgnoreCase));
+        return candidates.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
     }
 
     /// <summary>
@@ -448,11 +449,11 @@ public sealed partial class PreferencesPage : Page
     /// </summary>
     private static string? FindSolutionRoot()
     {
-        var current = new System.IO.DirectoryInfo(AppContext.BaseDirectory);
+        var current = new DirectoryInfo(AppContext.BaseDirectory);
         while (current is not null)
         {
-            var agentPath = System.IO.Path.Combine(current.FullName, "MouseSuite.Agent");
-            if (System.IO.Directory.Exists(agentPath))
+            var agentPath = Path.Combine(current.FullName, "MouseSuite.Agent");
+            if (Directory.Exists(agentPath))
             {
                 return current.FullName;
             }

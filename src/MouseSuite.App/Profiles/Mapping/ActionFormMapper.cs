@@ -59,8 +59,8 @@ public sealed class ActionFormMapper
 
     public IReadOnlyList<MacroStepFormModel> ParseMacroEditorText(string? text)
     {
-        var params_ = ActionPayloadNormalizer.ParseMacroEditorText(text);
-        return params_.Steps.Select(ToFormModel).ToArray();
+        var macroParams = ActionPayloadNormalizer.ParseMacroEditorText(text);
+        return macroParams.Steps.Select(ToFormModel).ToArray();
     }
 
     public string FormatMacroEditorText(IReadOnlyList<MacroStepFormModel>? steps)
