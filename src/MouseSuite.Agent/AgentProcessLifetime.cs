@@ -79,7 +79,7 @@ internal sealed class AgentProcessLifetime
                 radialMenuWindow?.Hide();
                 radialMenuWindow?.Close();
                 keepAliveWindow?.Close();
-                Microsoft.UI.Xaml.Application.Current?.Exit();
+                Application.Current?.Exit();
                 completion.SetResult();
             }
             catch (Exception ex)

@@ -116,7 +116,7 @@ internal static class Program
             // normal start, not a startup task.
             try
             {
-                activationArguments = Microsoft.Windows.AppLifecycle.AppInstance.GetCurrent().GetActivatedEventArgs();
+                activationArguments = AppInstance.GetCurrent().GetActivatedEventArgs();
             }
             catch (Exception activationEx)
             {
@@ -128,7 +128,7 @@ internal static class Program
             var activationContext = new AgentActivationContext
             {
                 IsPackaged = isPackaged,
-                IsStartupTaskActivation = activationArguments?.Kind == Microsoft.Windows.AppLifecycle.ExtendedActivationKind.StartupTask
+                IsStartupTaskActivation = activationArguments?.Kind == ExtendedActivationKind.StartupTask
             };
 
             // Single Instance check: exit when another instance already owns the guard.
@@ -223,7 +223,7 @@ internal static class Program
             var serviceProvider = services.BuildServiceProvider();
             StartupTrace.Write("Calling Microsoft.UI.Xaml.Application.Start().");
 
-            Microsoft.UI.Xaml.Application.Start(_ =>
+            Application.Start(_ =>
             {
                 try
                 {
@@ -761,7 +761,7 @@ internal static class Program
                     serviceProvider.GetRequiredService<ILogger>());
                 radialWindow.PrepareForBackgroundLifetime();
 
-                var primaryArea = Microsoft.UI.Windowing.DisplayArea.Primary.WorkArea;
+                var primaryArea = DisplayArea.Primary.WorkArea;
                 var previewCenter = new Point(
                     primaryArea.X + (primaryArea.Width / 2),
                     primaryArea.Y + (primaryArea.Height / 2));
@@ -832,12 +832,12 @@ internal static class Program
                                 radialWindow.Hide();
                                 radialWindow.Close();
                                 keepAliveWindow.Close();
-                                Microsoft.UI.Xaml.Application.Current?.Exit();
+                                Application.Current?.Exit();
                             }
                             catch (Exception ex)
                             {
                                 Log.Error(ex, "Failed to shut down e2e overlay preview debug mode cleanly.");
-                                Microsoft.UI.Xaml.Application.Current?.Exit();
+                                Application.Current?.Exit();
                             }
                         });
                     }

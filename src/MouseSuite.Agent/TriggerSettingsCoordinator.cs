@@ -13,7 +13,7 @@ internal sealed class TriggerSettingsCoordinator
     private readonly ISettingsRepository _settings;
     private readonly HoldThresholdTimer _holdThresholdTimer;
     private readonly IInputCore _inputCore;
-    private readonly Serilog.ILogger _logger;
+    private readonly ILogger _logger;
     private bool _started;
 
     /// <summary>
@@ -42,7 +42,7 @@ internal sealed class TriggerSettingsCoordinator
         ISettingsRepository settings,
         HoldThresholdTimer holdThresholdTimer,
         IInputCore inputCore,
-        Serilog.ILogger logger)
+        ILogger logger)
     {
         _settings = settings;
         _holdThresholdTimer = holdThresholdTimer;

@@ -111,7 +111,7 @@ namespace MouseSuite.App
             services.AddSingleton<ILogger>(logger);
             services.AddSingleton<ISettingsRepository>(serviceProvider =>
                 new SettingsRepository(serviceProvider.GetRequiredService<ILogger>()));
-            services.AddSingleton<Services.SectorActionStore>();
+            services.AddSingleton<SectorActionStore>();
             services.AddTransient<MainViewModel>();
             services.AddTransient<PreferencesViewModel>();
             services.AddTransient<ProfilesViewModel>();

@@ -307,7 +307,7 @@ public sealed class RadialMenu : UserControl
         iconViewbox.Height = PreviewBaseIconBoxSize * iconScale;
         iconViewbox.HorizontalAlignment = HorizontalAlignment.Center;
         iconViewbox.VerticalAlignment = VerticalAlignment.Center;
-        iconViewbox.Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform;
+        iconViewbox.Stretch = Stretch.Uniform;
         iconViewbox.StretchDirection = StretchDirection.Both;
     }
 

@@ -15,8 +15,8 @@ public sealed class SectorActionTypeToBrushConverter : IValueConverter
         // Same emptiness rule as the visibility converter: whitespace counts as unset.
         var isSet = value is string s && !string.IsNullOrWhiteSpace(s);
         return isSet
-            ? GetBrush("TextFillColorPrimaryBrush", Microsoft.UI.Colors.Black)
-            : GetBrush("TextFillColorSecondaryBrush", Microsoft.UI.Colors.Gray);
+            ? GetBrush("TextFillColorPrimaryBrush", Colors.Black)
+            : GetBrush("TextFillColorSecondaryBrush", Colors.Gray);
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, string language)

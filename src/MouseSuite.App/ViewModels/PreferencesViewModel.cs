@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using MouseSuite.App.Services;
 using MouseSuite.Core.Settings;
 using Serilog;
 
@@ -64,7 +65,7 @@ public sealed partial class PreferencesViewModel : ObservableObject
         // number.
         HoldThresholdMs = TriggerSettingRules.NormalizeHoldThreshold(HoldThresholdMs);
         await _settings.SaveSettingAsync("hold_threshold_ms", HoldThresholdMs.ToString());
-        StatusMessage = Services.LocalizationService.Format(
+        StatusMessage = LocalizationService.Format(
             "PreferencesPage.Status.HoldUpdated",
             HoldThresholdMs);
         _logger.Information("HoldThresholdMs updated to {Value}", HoldThresholdMs);
@@ -76,8 +77,8 @@ public sealed partial class PreferencesViewModel : ObservableObject
         TriggerMode = "ReleaseToExecute";
         await _settings.SaveSettingAsync("trigger_mode", TriggerMode);
         StatusMessage = string.Equals(TriggerMode, "LeftClickToExecute", StringComparison.Ordinal)
-            ? Services.LocalizationService.Get("PreferencesPage.Status.TriggerModeLeftClick")
-            : Services.LocalizationService.Get("PreferencesPage.Status.TriggerModeRelease");
+            ? LocalizationService.Get("PreferencesPage.Status.TriggerModeLeftClick")
+            : LocalizationService.Get("PreferencesPage.Status.TriggerModeRelease");
         _logger.Information("TriggerMode updated to {TriggerMode}", TriggerMode);
     }
 
@@ -85,7 +86,7 @@ public sealed partial class PreferencesViewModel : ObservableObject
     private async Task SaveAnimationDurationAsync()
     {
         await _settings.SaveSettingAsync("animation_duration_ms", AnimationDurationMs.ToString());
-        StatusMessage = Services.LocalizationService.Format(
+        StatusMessage = LocalizationService.Format(
             "PreferencesPage.Status.AnimationUpdated",
             AnimationDurationMs);
     }
@@ -95,8 +96,8 @@ public sealed partial class PreferencesViewModel : ObservableObject
     {
         await _settings.SaveSettingAsync("tooltip_enabled", TooltipEnabled ? "true" : "false");
         StatusMessage = TooltipEnabled
-            ? Services.LocalizationService.Get("PreferencesPage.Status.TooltipOn")
-            : Services.LocalizationService.Get("PreferencesPage.Status.TooltipOff");
+            ? LocalizationService.Get("PreferencesPage.Status.TooltipOn")
+            : LocalizationService.Get("PreferencesPage.Status.TooltipOff");
     }
 
     /// <summary>
